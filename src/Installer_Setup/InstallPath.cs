@@ -276,6 +276,59 @@ namespace Installer
 			return false;
 		}
 
+		private bool Find_XP()
+		{
+			int VolumeNameSize = 1024;
+			int VolumeNameLength = 64;
+			int FileSystemNameLength = 64;
+			UInt32 ReturnedLength = 0;
+			StringBuilder lpszVolumeName = new StringBuilder(VolumeNameSize, VolumeNameSize);
+			StringBuilder lpVolumeNameBuffer = new StringBuilder(VolumeNameLength, VolumeNameLength);
+			StringBuilder lpFileSystemNameBuffer = new StringBuilder(FileSystemNameLength, FileSystemNameLength);
+			string lpszVolumePathNames;
+			DriveType VolumeDriveType;
+
+			IntPtr handle = FindFirstVolume(lpszVolumeName, (UInt32)VolumeNameSize);
+			if (handle.ToInt32() == INVALID_HANDLE_VALUE)
+				return false;
+
+			do
+			{
+				if (GetVolumeInformation(lpszVolumeName.ToString(), lpVolumeNameBuffer, VolumeNameLength, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, lpFileSystemNameBuffer, FileSystemNameLength) != 0)
+				{
+					VolumeDriveType = GetDriveType(lpszVolumeName.ToString());
+
+					if ((lpVolumeNameBuffer.ToString().Equals(m_VolumeLabel, StringComparison.CurrentCultureIgnoreCase)) &&
+						((m_UsbInstall && (VolumeDriveType == DriveType.Removable)) ||
+						(!m_UsbInstall && (VolumeDriveType == DriveType.Fixed))))
+					{
+						// Ask for the Volume's Paths, the First One is its Drive Letter
+						lpszVolumePathNames = new string('\0', VolumeNameSize);
+						GetVolumePathNamesForVolumeNameW(lpszVolumeName.ToString(), lpszVolumePathNames, (UInt32)VolumeNameSize, ref ReturnedLength);
+						FindVolumeClose(handle);
+
+						m_InstallPathVolGuid = lpszVolumeName.ToString();
+						if (lpszVolumePathNames[0] == '\0')
+						{
+							HPTOOLSVOLPATH = @"\" + m_VolumeLabel + @"_tempmount\";
+							LogFileMessage("Partition: " + lpVolumeNameBuffer.ToString() + " - no Drive Letter");
+							m_DriveLetterAssigned = false;
+						}
+						else
+						{
+							HPTOOLSVOLPATH = lpszVolumePathNames.Substring(0, lpszVolumePathNames.IndexOf('\0'));
+							LogFileMessage("Partition: " + lpVolumeNameBuffer.ToString() + " - Drive Letter");
+							m_DriveLetterAssigned = true;
+						}
+						return true;
+					}
+				}
+			} while (FindNextVolume(handle, lpszVolumeName, (UInt32)VolumeNameSize));
+
+			FindVolumeClose(handle);
+			return false;
+		}
+
 		private bool DetectGPTPartitions(out UInt32 EspPartitionIndex)
 		{
 			PropertyDataCollection moPCollection;
