@@ -4,6 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Xunit;
+
+// The runs share the registry's HpToolsSize
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Installer.Tests
 {
