@@ -461,7 +461,7 @@ namespace Installer
 			// Add 1 MB Partition at front of disk if no partitions exist
 			if (NumPartitions == 0)
 			{
-				if (CreateDrivePartition(0, 1 * 0x100000) == false)
+				if (CreateDrivePartition((UInt32)UsbDiskIndex, 1 * 0x100000) == false)
 					return false;
 				else
 					return true;
