@@ -760,7 +760,7 @@ namespace Installer
 
 			LogFileMessage("ExecuteInstall() ");
 
-			if (m_EnableEspInstall && (m_EspPartitionIndex != UInt32.MaxValue))
+			if ((!m_UsbInstall) && m_EnableEspInstall && (m_EspPartitionIndex != UInt32.MaxValue))
 			{
 				DriveLetter = FindAvailableDriveLetter();
 				TempMountPoint = "" + (char)('A' + DriveLetter) + @":\";

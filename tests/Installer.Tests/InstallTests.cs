@@ -71,14 +71,16 @@ namespace Installer.Tests
 			Assert.Equal("E:", Lines(folder, "Win32_Volume")[1]["DriveLetter"]);
 		}
 
-		[Fact]
-		public void UsbLabelsTheRemovableFatVolumeOfAUsbDiskAndFillsIt()
+		[Theory]
+		[InlineData(Disk0, "/usb")]
+		[InlineData(PartitionTests.GptDisk0, "/esp")]
+		public void UsbLabelsTheRemovableFatVolumeOfAUsbDiskAndFillsIt(string disk, string option)
 		{
-			string folder = NewMachine(Bios + Disk0 + HpTools("E:") +
+			string folder = NewMachine(Bios + disk + HpTools("E:") +
 				"Win32_DiskDrive|Index=1|InterfaceType=USB|Partitions=1|Size=8053063680\n" +
 				"Win32_DiskPartition|DiskIndex=1|Index=0|Type=Installable File System|StartingOffset=1048576|Size=8052015104\n" +
 				@"Win32_Volume|DeviceID=\\?\Volume{f0000000-0000-0000-0000-000000000000}\|Label=STICK|DriveLetter=F:|DriveType=2|FileSystem=FAT32" + "\n");
-			Assert.Equal(0, Run(folder, "/silent", "/usb"));
+			Assert.Equal(0, Run(folder, "/silent", "/usb", option));
 			Assert.Equal("HP_TOOLS", Lines(folder, "Win32_Volume")[2]["Label"]);
 			Assert.True(Copied(folder, @"F:\\MellaDor\SystemDiags\", SystemDiagsFiles));
 			Assert.False(Directory.Exists(Path.Combine(folder, @"E:\\MellaDor")));

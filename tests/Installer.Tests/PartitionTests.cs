@@ -9,7 +9,7 @@ namespace Installer.Tests
 	public class PartitionTests
 	{
 		const long GB2 = 2147483648;
-		const string GptDisk0 = "Win32_DiskDrive|Index=0|InterfaceType=SCSI|Partitions=2|Size=64424509440\n" +
+		public const string GptDisk0 = "Win32_DiskDrive|Index=0|InterfaceType=SCSI|Partitions=2|Size=64424509440\n" +
 			"Win32_DiskPartition|DiskIndex=0|Index=0|Type=GPT: System|StartingOffset=1048576|Size=104857600\n" +
 			"Win32_DiskPartition|DiskIndex=0|Index=1|Type=GPT: Basic Data|StartingOffset=122683392|Size=64301826048\n" +
 			@"Win32_Volume|DeviceID=\\?\Volume{c0000000-0000-0000-0000-000000000000}\|Label=Windows|DriveLetter=C:|DriveType=3|FileSystem=NTFS" + "\n";
