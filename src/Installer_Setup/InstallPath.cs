@@ -80,7 +80,7 @@ namespace Installer
 			// Create Log File
 			try
 			{
-				DirectoryInfo di = Directory.CreateDirectory("c:\\windows\\MellaDor");
+				Directory.CreateDirectory("c:\\windows\\MellaDor");
 				m_LogFileHandle = new StreamWriter("c:\\windows\\MellaDor\\Installer.log");
 			}
 			catch (Exception)
@@ -577,7 +577,7 @@ namespace Installer
 			else // Windows 2003/XP
 			{
 				// If no mount directory exists, create one.
-				DirectoryInfo di = Directory.CreateDirectory(MountDirectory);
+				Directory.CreateDirectory(MountDirectory);
 
 				StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + VolumeName);
 
@@ -823,7 +823,7 @@ namespace Installer
 			if (m_AssignDriveLetter == false)
 			{
 				// Create The Temp Directory To Mount The Drive
-				DirectoryInfo di = Directory.CreateDirectory(mountPoint);
+				Directory.CreateDirectory(mountPoint);
 			}
 
 			// Mount The Volume GUID To The Drive Letter Or Directory
@@ -863,28 +863,28 @@ namespace Installer
 
 			if (EspInstall)
 			{
-				DirectoryInfo di = Directory.CreateDirectory(mountPoint + "\\EFI");
-				di = Directory.CreateDirectory(mountPoint + "\\EFI\\IXVEVO");
+				Directory.CreateDirectory(mountPoint + "\\EFI");
+				Directory.CreateDirectory(mountPoint + "\\EFI\\IXVEVO");
 				PartitionPath = "\\EFI\\IXVEVO";
 			}
 			else
 			{
-				DirectoryInfo di = Directory.CreateDirectory(mountPoint + "\\MellaDor");
+				Directory.CreateDirectory(mountPoint + "\\MellaDor");
 				PartitionPath = "\\MellaDor";
 			}
 
 			if ((m_InstallMode == InstallMode.InstallMode_SystemDiags) || (m_InstallMode == InstallMode.InstallMode_SupportEnvironment))
 			{
-				DirectoryInfo di = Directory.CreateDirectory(mountPoint + PartitionPath + "\\SystemDiags");
+				Directory.CreateDirectory(mountPoint + PartitionPath + "\\SystemDiags");
 			}
 
 			if ((m_InstallMode == InstallMode.InstallMode_HPBiosUpdate) || (m_InstallMode == InstallMode.InstallMode_SupportEnvironment))
 			{
-				DirectoryInfo di = Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOSUpdate");
-				di = Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS");
-				di = Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS\\Current");
-				di = Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS\\New");
-				di = Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS\\Previous");
+				Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOSUpdate");
+				Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS");
+				Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS\\Current");
+				Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS\\New");
+				Directory.CreateDirectory(mountPoint + PartitionPath + "\\BIOS\\Previous");
 			}
 
 			if ((m_InstallMode == InstallMode.InstallMode_SystemDiags) || (m_InstallMode == InstallMode.InstallMode_SupportEnvironment))
