@@ -109,7 +109,7 @@ namespace Installer
 		public bool GetPCIDString(out string szPCID)
 		{
 			// We should first try System Configuration ID
-			var wmi_InstrumentedBios_Query_SCID = string.Format("SELECT Value FROM HP_BIOSSetting WHERE Name = 'System Configuration ID'");
+			var wmi_InstrumentedBios_Query_SCID = "SELECT Value FROM HP_BIOSSetting WHERE Name = 'System Configuration ID'";
 			try
 			{
 				var search = new ManagementObjectSearcher(@"root\hp\instrumentedbios", wmi_InstrumentedBios_Query_SCID);
@@ -132,7 +132,7 @@ namespace Installer
 			// If the previous "root\IXVEVO\InstrumentedBIOS" call failed, we may be on an older platform.
 
 			LogFileMessage("WMI System Configuration ID value not found, looking for PCID value");
-			var wmi_InstrumentedBios_Query_PCID = string.Format("SELECT Value FROM HP_BIOSSetting WHERE Name = 'PCID'");
+			var wmi_InstrumentedBios_Query_PCID = "SELECT Value FROM HP_BIOSSetting WHERE Name = 'PCID'";
 			try
 			{
 				var search = new ManagementObjectSearcher(@"root\hp\instrumentedbios", wmi_InstrumentedBios_Query_PCID);
@@ -239,7 +239,7 @@ namespace Installer
 				{
 					moPCollection = moVolume.Properties;
 					if (moPCollection["Label"].Value != null)
-						LogFileMessage("Partition: " + (string)moPCollection["Label"].Value.ToString());
+						LogFileMessage("Partition: " + moPCollection["Label"].Value.ToString());
 
 					v_volumeLabel = moPCollection["Label"].Value == null ? null : moPCollection["Label"].Value.ToString();
 					v_driveLetter = moPCollection["DriveLetter"].Value == null ? null : moPCollection["DriveLetter"].Value.ToString();
@@ -252,7 +252,7 @@ namespace Installer
 						if (v_driveLetter == null)
 						{
 							HPTOOLSVOLPATH = @"\" + m_VolumeLabel + @"_tempmount\";
-							LogFileMessage("Partition: " + (string)moPCollection["Label"].Value.ToString() + " - no Drive Letter");
+							LogFileMessage("Partition: " + moPCollection["Label"].Value.ToString() + " - no Drive Letter");
 							m_InstallPathVolGuid = moVolume.Properties["DeviceID"].Value.ToString();
 							m_DriveLetterAssigned = false;
 							return true;
@@ -260,7 +260,7 @@ namespace Installer
 						else if (v_driveLetter != null)
 						{
 							HPTOOLSVOLPATH = v_driveLetter + "\\";
-							LogFileMessage("Partition: " + (string)moPCollection["Label"].Value.ToString() + " - Drive Letter");
+							LogFileMessage("Partition: " + moPCollection["Label"].Value.ToString() + " - Drive Letter");
 							m_InstallPathVolGuid = moVolume.Properties["DeviceID"].Value.ToString();
 							m_DriveLetterAssigned = true;
 							return true;
