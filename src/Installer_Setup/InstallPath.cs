@@ -471,7 +471,6 @@ namespace Installer
 			int VolumeNameSize = 1024;
 			int VolumeNameLength = 64;
 			int FileSystemNameLength = 64;
-			int BytesReturned;
 			StringBuilder lpszVolumeName = new StringBuilder(VolumeNameSize, VolumeNameSize);
 			StringBuilder lpVolumeNameBuffer = new StringBuilder(VolumeNameLength, VolumeNameLength);
 			StringBuilder lpFileSystemNameBuffer = new StringBuilder(FileSystemNameLength, FileSystemNameLength);
@@ -479,13 +478,12 @@ namespace Installer
 
 			// Find the Volume On the USB Drive
 			IntPtr handle = FindFirstVolume(lpszVolumeName, (UInt32)VolumeNameSize);
-			if (handle.ToInt32() != -1)
+			if (handle.ToInt32() != INVALID_HANDLE_VALUE)
 			{
 				do
 				{
 					// Find the FAT Volume
-					BytesReturned = GetVolumeInformation(lpszVolumeName.ToString(), lpVolumeNameBuffer, VolumeNameLength, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, lpFileSystemNameBuffer, FileSystemNameLength);
-					if (BytesReturned != 0)
+					if (GetVolumeInformation(lpszVolumeName.ToString(), lpVolumeNameBuffer, VolumeNameLength, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, lpFileSystemNameBuffer, FileSystemNameLength) != 0)
 					{
 						// Make sure that it is a removable disk
 						VolumeDriveType = GetDriveType(lpszVolumeName.ToString());
