@@ -544,7 +544,7 @@ namespace Installer
 		{
 			// Create Partition In Windows Free Space using diskpart
 			// Windows Vista
-			string VolumeName = (System.Guid.NewGuid()).ToString() + ".tmp";
+			string ScriptFileName = (System.Guid.NewGuid()).ToString() + ".tmp";
 			string MountDirectory = @"c:\windows\MellaDor\" + System.Guid.NewGuid();
 
 			ulong PartitionSizeMB = (m_PartitionSize) / (0x100000);
@@ -552,7 +552,7 @@ namespace Installer
 			// Create and Format Partition
 			if (System.Environment.OSVersion.Version.Major > 5)
 			{
-				StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + VolumeName);
+				StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
 
 				sw.WriteLine("Select disk " + DiskIndex.ToString());
 				sw.WriteLine("Create partition primary size=" + PartitionSizeMB.ToString());
@@ -563,21 +563,21 @@ namespace Installer
 				Process proc = new Process();
 				proc.EnableRaisingEvents = false;
 				proc.StartInfo.FileName = "diskpart";
-				proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + VolumeName;
+				proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + ScriptFileName;
 				proc.Start();
 				proc.WaitForExit();
 				LogFileMessage("Diskpart (create) returned " + Convert.ToString(proc.ExitCode));
 				if (proc.ExitCode != 0)
 					return false;
 
-				File.Delete(@"c:\windows\MellaDor\" + VolumeName);
+				File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
 			}
 			else // Windows 2003/XP
 			{
 				// If no mount directory exists, create one.
 				Directory.CreateDirectory(MountDirectory);
 
-				StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + VolumeName);
+				StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
 
 				sw.WriteLine("Select disk " + DiskIndex.ToString());
 				sw.WriteLine("Create partition primary size=" + PartitionSizeMB.ToString());
@@ -588,14 +588,14 @@ namespace Installer
 				Process proc = new Process();
 				proc.EnableRaisingEvents = false;
 				proc.StartInfo.FileName = "diskpart";
-				proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + VolumeName;
+				proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + ScriptFileName;
 				proc.Start();
 				proc.WaitForExit();
 				LogFileMessage("Diskpart (create) returned " + Convert.ToString(proc.ExitCode));
 				if (proc.ExitCode != 0)
 					return false;
 
-				File.Delete(@"c:\windows\MellaDor\" + VolumeName);
+				File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
 
 				// Format the Partition
 				proc = new Process();
@@ -608,7 +608,7 @@ namespace Installer
 				if (proc.ExitCode != 0)
 					return false;
 
-				sw = new StreamWriter(@"c:\windows\MellaDor\" + VolumeName);
+				sw = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
 
 				sw.WriteLine("Select disk " + DiskIndex.ToString());
 				sw.WriteLine("Select volume=" + MountDirectory);
@@ -619,14 +619,14 @@ namespace Installer
 				proc = new Process();
 				proc.EnableRaisingEvents = false;
 				proc.StartInfo.FileName = "diskpart";
-				proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + VolumeName;
+				proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + ScriptFileName;
 				proc.Start();
 				proc.WaitForExit();
 				LogFileMessage("Diskpart (remove) returned " + Convert.ToString(proc.ExitCode));
 				if (proc.ExitCode != 0)
 					return false;
 
-				File.Delete(@"c:\windows\MellaDor\" + VolumeName);
+				File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
 				Directory.Delete(MountDirectory);
 			}
 
@@ -636,19 +636,19 @@ namespace Installer
 		private bool ShrinkMainPartition()
 		{
 			// Find Largest Volume to shrink via diskpart
-			string VolumeName;
+			string ScriptFileName;
 
 			int iPartitionIndex = FindMainNtfsPartition();
 			if (iPartitionIndex == -1)
 				return false;
 
-			VolumeName = (System.Guid.NewGuid()).ToString() + ".tmp";
+			ScriptFileName = (System.Guid.NewGuid()).ToString() + ".tmp";
 
 			// Reduce NTFS Partition To Create free space
 			StreamWriter sw;
 			ulong Size = (m_PartitionSize)/(0x100000) + 8; // Windows Limites Shrink Size to the Nearest Cylinder
 
-			sw = new StreamWriter(@"c:\windows\MellaDor\" + VolumeName);
+			sw = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
 
 			sw.WriteLine("Select disk 0"); 
             sw.WriteLine("Select partition " + iPartitionIndex.ToString());
@@ -659,14 +659,14 @@ namespace Installer
 			Process proc = new Process();
 			proc.EnableRaisingEvents = false;
 			proc.StartInfo.FileName = "diskpart";
-			proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + VolumeName;
+			proc.StartInfo.Arguments = "/s c:\\windows\\MellaDor\\" + ScriptFileName;
 			proc.Start();
 			proc.WaitForExit();
 			LogFileMessage("Diskpart (shrink) returned " + Convert.ToString(proc.ExitCode));
 			if (proc.ExitCode != 0)
 				return false;
 
-			File.Delete(@"c:\windows\MellaDor\" + VolumeName);
+			File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
 			return true;
 		}
 
