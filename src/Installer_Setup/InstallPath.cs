@@ -1144,10 +1144,10 @@ namespace Installer
 				docItem = new XmlDocument();
 				docItem.LoadXml((nodeList)[0].OuterXml);
 				nodeList2 = docItem.GetElementsByTagName(MessageTag);
-				string s = ((nodeList2)[0].InnerText);
+				string MessageString = ((nodeList2)[0].InnerText);
 
 
-				return MessageBox.Show(s, "IXVEVO System Diagnostics Installer", Buttons, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
+				return MessageBox.Show(MessageString, "IXVEVO System Diagnostics Installer", Buttons, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
 			}
 			return DialogResult.Yes;
 		}
